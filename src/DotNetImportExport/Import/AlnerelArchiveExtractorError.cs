@@ -1,0 +1,13 @@
+namespace DotNetImportExport.Import
+{
+  public enum AlnerelArchiveExtractorError
+    {
+      NoError = 0,
+
+      ArchiveDoesNotExist,
+
+      ArchiveNotAValidArchive,
+
+      ArchiveNotAlnerelArchive,
+  }
+}

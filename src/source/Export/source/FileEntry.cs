@@ -1,0 +1,11 @@
+namespace DotNetImportExport.Export
+{
+  using System.Runtime.InteropServices;
+
+  [StructLayout(LayoutKind.Sequential)]
+  internal struct FileEntry
+  {
+    public string Path;
+    public string FileName;
+  }
+}

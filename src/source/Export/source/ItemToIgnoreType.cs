@@ -1,0 +1,9 @@
+namespace DotNetImportExport.Export
+{
+  internal enum ItemToIgnoreType
+  {
+    File,
+
+    Folder,
+  }
+}
