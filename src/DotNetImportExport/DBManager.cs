@@ -31,7 +31,7 @@ namespace DotNetImportExport
             string databaseRoot = string.Empty;
             // This the case of the autoarchive/autorestore. In this case files
             // are copied with the same folder structure than the product (not JSBs)
-            if (Constants.archiveType == Constants.ArchiveType.AUTO_ARCHIVE)
+            if (Constants.archiveType == Constants.ArchiveType.Schema1)
             {
                 databaseRoot = Path.Combine(ReconcilationFolder, ProductName, "Settings");
             }

@@ -448,7 +448,7 @@ namespace DotNetImportExport.Export
                 // first get the folders that are not language code specific
                 foreach (var directory in directories)
                 {
-                    var folderToCheck = directory.Split(System.IO.Path.DirectorySeparatorChar)[directory.Split(System.IO.Path.DirectorySeparatorChar).Length - 1].ToLower();
+                    var folderToCheck = directory.Split(System.IO.Path.DirectorySeparatorChar)[directory.Split(System.IO.Path.DirectorySeparatorChar).Length - 1];
                     if (!_languages.ToList().Exists(x => x.ToLower() == folderToCheck.ToLower()))
                     {
                         missingLanguageCodeFolders.Add(folderToCheck);
@@ -593,7 +593,7 @@ namespace DotNetImportExport.Export
 
         private string ResolveLanguage(string path, string language)
         {
-            return path.ToLower().Replace("$lang", language);
+            return path.Replace("$lang", language, StringComparison.OrdinalIgnoreCase);
         }
 
         private string ResolvePath(string path)
@@ -602,7 +602,7 @@ namespace DotNetImportExport.Export
             {
                 if (path.ToLower().Contains(key.Key))
                 {
-                    return path.ToLower().Replace(key.Key, _pathsDictionary[key.Key]);
+                    return path.Replace(key.Key, _pathsDictionary[key.Key], StringComparison.OrdinalIgnoreCase);
                 }
             }
             return string.Empty;

@@ -121,7 +121,7 @@ namespace DotNetImportExport
                             {
                                 IniReconcile(file, matchingFileInReconcilliationArchive, ReconcileOption);
                             }
-                            if (ReconcileOption == ReconcilliationType.KeepUserSetting)
+                            else if (ReconcileOption == ReconcilliationType.KeepUserSetting)
                             {
                                 CopyToArchive(file);
                             }

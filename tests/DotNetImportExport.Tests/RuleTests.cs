@@ -1,0 +1,150 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Xml.Linq;
+using Xunit;
+
+namespace DotNetImportExport.Tests
+{
+    public class RuleTests
+    {
+        [Fact]
+        public void ExportOfAnEmptySelectionIsRefused()
+        {
+            using var ws = new Workspace();
+
+            var result = XElement.Parse(ws.Parser.CreateArchive(
+                "<Files><File selected=\"no\" path=\"x\"/></Files>", ws.ControlBlock("21.0").ToString()));
+
+            Assert.Equal("ArchiveRequestEmpty", (string)result.Attribute("code"));
+            Assert.False(File.Exists(ws.PathOf("archive.zip")));
+        }
+
+        [Fact]
+        public void AnArchiveWithoutMetadataIsNotABackup()
+        {
+            using var ws = new Workspace();
+            using (var zip = ZipFile.Open(ws.PathOf("archive.zip"), ZipArchiveMode.Create))
+                zip.CreateEntry("ALNEREL/UserRoot/Settings/enu/default.jcf");
+
+            var metadata = XElement.Parse(ws.Parser.GetArchiveMetadata(ws.PathOf("archive.zip")));
+            var import = ws.Import("overwrite");
+
+            Assert.Equal("no", (string)metadata.Attribute("success"));
+            Assert.Contains("BackupMetaData.txt", (string)metadata.Attribute("message"));
+            Assert.Equal("NotAValidBackup", (string)import.Attribute("code"));
+        }
+
+        [Fact]
+        public void ARestoreInfoWithoutAUserRootIsRefused()
+        {
+            using var ws = new Workspace();
+            var info = ws.RestoreInfo("overwrite");
+            info.Element("UserRoot").Remove();
+
+            var result = XElement.Parse(ws.Parser.ImportArchive(info.ToString()));
+
+            Assert.Equal("RestoreInfoBlockBadParameter", (string)result.Attribute("code"));
+        }
+
+        [Fact]
+        public void AnArchiveFromANewerVersionIsNotImported()
+        {
+            using var ws = new Workspace();
+            ws.Write("src/user/Settings/enu/default.jcf", "[Options]\nA=9\n");
+            ws.Export("22.0", "src/user/Settings/enu/default.jcf");
+            ws.Write("dst/user/Settings/enu/default.jcf", "[Options]\nA=1\n");
+
+            var result = ws.Import("overwrite", version: "21.0");
+
+            Assert.Equal("ImportingFromNewerVersionIntoOlderVersion", (string)result.Attribute("code"));
+            Assert.Equal("[Options]\nA=1\n", ws.Read("dst/user/Settings/enu/default.jcf"));
+        }
+
+        // A compiled script: its header, then the names of the scripts it uses.
+        static byte[] Script(string uses)
+        {
+            var bytes = new byte[128];
+            Encoding.ASCII.GetBytes("JFW Script File\x1A").CopyTo(bytes, 0);
+            BitConverter.GetBytes(uses.Length).CopyTo(bytes, 72);
+            Encoding.ASCII.GetBytes(uses).CopyTo(bytes, 80);
+            return bytes;
+        }
+
+        [Theory]
+        [InlineData("other.jsb\0", false)]
+        [InlineData("notepad.jsb\0", true)]
+        public void AUserScriptThatASharedScriptReplacesIsRemovedUnlessItChainsToIt(string uses, bool kept)
+        {
+            using var ws = new Workspace();
+            ws.Write("src/user/Settings/enu/notepad.jsb", "");
+            File.WriteAllBytes(ws.PathOf("src/user/Settings/enu/notepad.jsb"), Script(uses));
+            ws.Write("dst/shared/Scripts/notepad.jsb", "shared");
+            ws.Export("20.0", "src/user/Settings/enu/notepad.jsb");
+
+            var result = ws.Import("overwrite", version: "21.0");
+
+            Assert.Equal("Success", (string)result.Attribute("code"));
+            Assert.Equal(kept, File.Exists(ws.PathOf("dst/user/Settings/enu/notepad.jsb")));
+            Assert.Equal(kept ? null : "Replaced: notepad.jsb",
+                (string)result.Element("SettingsIgnored")?.Element("Ignored").Attribute("Message"));
+        }
+
+        [Fact]
+        public void ALockedUserSettingsFileStopsTheImport()
+        {
+            using var ws = new Workspace();
+            ws.Write("src/user/Settings/enu/default.jcf", "[Options]\nA=9\n");
+            ws.Export("21.0", "src/user/Settings/enu/default.jcf");
+            var locked = ws.Write("dst/user/Settings/enu/default.jcf", "[Options]\nA=1\n");
+
+            XElement result;
+            using (new FileStream(locked, FileMode.Open, FileAccess.Read, FileShare.None))
+                result = ws.Import("overwrite", backupType: "AutoBackup");
+
+            Assert.Equal("SettingsFolderInUse", (string)result.Attribute("code"));
+            Assert.Equal("[Options]\nA=1\n", ws.Read("dst/user/Settings/enu/default.jcf"));
+            Assert.False(File.Exists(ws.PathOf("dst/AutoBackup/auto.zip")));
+        }
+    }
+
+    [CollectionDefinition(nameof(ArchiveTypeCollection), DisableParallelization = true)]
+    public class ArchiveTypeCollection { }
+
+    // Constants.archiveType is process-wide: these tests put it back and run alone.
+    [Collection(nameof(ArchiveTypeCollection))]
+    public class OneRootArchiveTests
+    {
+        [Fact]
+        public void AOneRootArchiveIsListedAndImportedFromItsSettingsFolder()
+        {
+            using var ws = new Workspace();
+            ws.Write("classifier.xml", Workspace.Classifier);
+            var db = ws.PathOf("ALNEREL/Settings/enu/FlexibleWeb.db");
+            Directory.CreateDirectory(Path.GetDirectoryName(db));
+            Workspace.SqliteUserVersion(db, create: true);
+            using (var zip = ZipFile.Open(ws.PathOf("archive.zip"), ZipArchiveMode.Create))
+            {
+                using (var metadata = new StreamWriter(zip.CreateEntry("BackupMetaData.txt").Open()))
+                    metadata.Write(new XDocument(ws.ControlBlock("21.0")).ToString());
+                zip.CreateEntryFromFile(db, "ALNEREL/Settings/enu/FlexibleWeb.db");
+            }
+            try
+            {
+                var contents = new UserFilesLocationFromArchive(ws.PathOf("archive.zip"), ws.PathOf("classifier.xml"), new[] { "enu" });
+                var result = ws.Import("overwrite");
+
+                Assert.Equal(Constants.ArchiveType.Schema1, Constants.archiveType);
+                Assert.Equal(new[] { "FlexibleWeb.db" }, Workspace.Files(contents.LocationDataInXML, "Other"));
+                Assert.Equal("Success", (string)result.Attribute("code"));
+                Assert.Equal(1, Workspace.SqliteUserVersion(ws.PathOf("dst/user/Settings/enu/FlexibleWeb.db")));
+            }
+            finally
+            {
+                Constants.archiveType = Constants.ArchiveType.Schema2;
+            }
+        }
+    }
+}
