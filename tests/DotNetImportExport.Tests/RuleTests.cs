@@ -49,18 +49,21 @@ namespace DotNetImportExport.Tests
             Assert.Equal("RestoreInfoBlockBadParameter", (string)result.Attribute("code"));
         }
 
-        [Fact]
-        public void AnArchiveFromANewerVersionIsNotImported()
+        [Theory]
+        [InlineData("22.0", "default.jcf", "ImportingFromNewerVersionIntoOlderVersion")]
+        [InlineData("20.0", "default leasey.jsb", "LeaseyProductExists")]
+        public void AnArchiveFromANewerVersionOrAnOlderOneWithLeaseyIsNotImported(string version, string file, string code)
         {
             using var ws = new Workspace();
-            ws.Write("src/user/Settings/enu/default.jcf", "[Options]\nA=9\n");
-            ws.Export("22.0", "src/user/Settings/enu/default.jcf");
+            ws.Write("src/user/Settings/enu/" + file, "[Options]\nA=9\n");
+            ws.Export(version, "src/user/Settings/enu/" + file);
             ws.Write("dst/user/Settings/enu/default.jcf", "[Options]\nA=1\n");
 
             var result = ws.Import("overwrite", version: "21.0");
 
-            Assert.Equal("ImportingFromNewerVersionIntoOlderVersion", (string)result.Attribute("code"));
+            Assert.Equal(code, (string)result.Attribute("code"));
             Assert.Equal("[Options]\nA=1\n", ws.Read("dst/user/Settings/enu/default.jcf"));
+            Assert.Equal(new[] { ws.PathOf("dst/user/Settings") }, Directory.GetDirectories(ws.PathOf("dst/user")));
         }
 
         // A compiled script: its header, then the names of the scripts it uses.

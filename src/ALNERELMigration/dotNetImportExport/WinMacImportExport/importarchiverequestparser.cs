@@ -197,6 +197,7 @@ namespace DotNetImportExport
                 if (_retiredAndIgnoredSettingsRemover.ImportVersionType == RetiredAndIgnoredSettingsRemover.ImportFromVersionType.ImportFromNewerVersion)
                 {
                     Logging.FSLogError(Logger.General, "Cannot import from a backup created using a later version of JAWS into a older version.");
+                    RemoveReconcilliationFolder();
                     return ReturnResult(ImportErrors.ImportingFromNewerVersionIntoOlderVersion, "Cannot import from a backup created using a later version of JAWS into a older version.");
                 }
                 if (_retiredAndIgnoredSettingsRemover.ImportVersionType == RetiredAndIgnoredSettingsRemover.ImportFromVersionType.ImportFromOlderVersion)
@@ -205,6 +206,7 @@ namespace DotNetImportExport
                     if (_retiredAndIgnoredSettingsRemover.LeaseyExists)
                     {
                         Logging.FSLogError(Logger.General, "Migration of settings is not possible as Leasey software has been detected.");
+                        RemoveReconcilliationFolder();
                         return ReturnResult(ImportErrors.LeaseyProductExists, "Migration of settings is not possible as Leasey software has been detected.");
                     }
                     _retiredAndIgnoredSettingsRemover.Remove();
