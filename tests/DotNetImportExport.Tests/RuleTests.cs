@@ -82,8 +82,7 @@ namespace DotNetImportExport.Tests
         public void AUserScriptThatASharedScriptReplacesIsRemovedUnlessItChainsToIt(string uses, bool kept)
         {
             using var ws = new Workspace();
-            ws.Write("src/user/Settings/enu/notepad.jsb", "");
-            File.WriteAllBytes(ws.PathOf("src/user/Settings/enu/notepad.jsb"), Script(uses));
+            File.WriteAllBytes(ws.Write("src/user/Settings/enu/notepad.jsb", ""), Script(uses));
             ws.Write("dst/shared/Scripts/notepad.jsb", "shared");
             ws.Export("20.0", "src/user/Settings/enu/notepad.jsb");
 
