@@ -48,23 +48,15 @@ namespace FSLogging
             try
             {
                 if (args != null && args.Length > 0)
-                {
-                    try
-                    {
-                        message = string.Format(message, args);
-                    }
-                    catch (FormatException)
-                    {
-                        message += " " + string.Join(" ", args);
-                    }
-                }
-                subcomponent.Component.Write("Log", new EventSourceOptions { Level = level },
-                    new { Subcomponent = subcomponent.Name, Message = message });
+                    message = string.Format(message, args);
             }
-            catch (Exception)
+            catch (FormatException)
             {
-                // logging must never break the caller
+                // the message holds braces that are not placeholders
+                message += " " + string.Join(" ", args);
             }
+            subcomponent.Component.Write("Log", new EventSourceOptions { Level = level },
+                new { Subcomponent = subcomponent.Name, Message = message });
         }
     }
 }
