@@ -60,12 +60,12 @@ namespace DotNetImportExport
                 }
             }
 
+            FileLockChecker.CheckForLockFilesAndThrow(BackupFilesList);
+
             if (File.Exists(ArchivePath))
             {
                 File.Delete(ArchivePath);
             }
-
-            FileLockChecker.CheckForLockFilesAndThrow(BackupFilesList);
 
             CultureInfo culture = new CultureInfo("en-US");
             using (ZipArchive archive = ZipFile.Open(ArchivePath, ZipArchiveMode.Create))

@@ -78,7 +78,8 @@ namespace DotNetImportExport
                 backupWriter.AddToArchive(sharedJfwIniFile);
                 backupWriter.AddToArchive(viaActionTables);
 
-                backupWriter.CreateArchive();
+                if (!backupWriter.CreateArchive())
+                    throw new System.Exception("A file to back up no longer exists.");
             }
             catch (Exception e)
             {

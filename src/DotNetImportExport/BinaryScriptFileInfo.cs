@@ -75,7 +75,12 @@ namespace DotNetImportExport
 
         string ReadTextField(BinaryReader reader, int byteCount)
         {
-            return Encoding.ASCII.GetString(reader.ReadBytes(byteCount), 0, byteCount);
+            byte[] bytes = reader.ReadBytes(byteCount);
+            if (bytes.Length < byteCount)
+            {
+                throw new EndOfStreamException(string.Format("The binary script file {0} is corrupt", this.Name));
+            }
+            return Encoding.ASCII.GetString(bytes, 0, byteCount);
         }
     }
 }

@@ -37,6 +37,7 @@ namespace DotNetImportExport.Tests
         public void ClassifyGroupsTheUserFiles()
         {
             using var ws = SourceMachine();
+            ws.Write("src/user/Settings/Global.ini", "[Global]\nG=1\n");
             var paths = new Dictionary<string, string>
             {
                 ["$userroot"] = ws.PathOf("src/user"),
@@ -48,6 +49,7 @@ namespace DotNetImportExport.Tests
 
             Assert.Contains("code=\"Success\"", classified.Results);
             AssertClassified(classified.LocationDataInXML);
+            Assert.Equal(new[] { "Global.ini" }, Workspace.Files(classified.LocationDataInXML, "Global"));
             Assert.Contains(ws.PathOf("src/user/Settings/enu/Notepad.jkm"), classified.LocationDataInXML);
         }
 
@@ -96,13 +98,20 @@ namespace DotNetImportExport.Tests
             Assert.DoesNotContain("path=", contents.LocationDataInXML);
         }
 
-        [Fact]
-        public void ImportOverwriteReplacesTheUserSettings()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void ImportOverwriteReplacesTheUserSettings(bool userHasSettings)
         {
             using var ws = SourceMachine();
             ws.Export("21.0", "src/user/Settings/enu/default.jcf", "src/shared/Settings/Init/JFW.ini");
-            ws.Write("dst/user/Settings/enu/default.jcf", "[Options]\nA=1\nB=2\n");
-            ws.Write("dst/user/Settings/enu/mine.txt", "mine");
+            if (userHasSettings)
+            {
+                ws.Write("dst/user/Settings/enu/default.jcf", "[Options]\nA=1\nB=2\n");
+                ws.Write("dst/user/Settings/enu/mine.txt", "mine");
+            }
+            else
+                Directory.Delete(ws.PathOf("dst/user/Settings"));
 
             var result = ws.Import("overwrite");
 

@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Xml.Linq;
+using DotNetImportExport.Import;
 using Xunit;
 
 namespace DotNetImportExport.Tests
@@ -33,8 +34,23 @@ namespace DotNetImportExport.Tests
             var import = ws.Import("overwrite");
 
             Assert.Equal("no", (string)metadata.Attribute("success"));
-            Assert.Contains("BackupMetaData.txt", (string)metadata.Attribute("message"));
+            Assert.Equal("Not a ALNEREL zip file. Does not contain BackupMetaData.txt", (string)metadata.Attribute("message"));
             Assert.Equal("NotAValidBackup", (string)import.Attribute("code"));
+        }
+
+        [Fact]
+        public void ExtractingAnArchiveReportsWhetherOneWasOpen()
+        {
+            using var ws = new Workspace();
+            ws.Write("src/user/Settings/enu/default.jcf", "[Options]\nA=9\n");
+            ws.Export("21.0", "src/user/Settings/enu/default.jcf");
+            var extractor = new AlnerelArchiveExtractor { ArchivePath = ws.PathOf("archive.zip") };
+
+            Assert.False(extractor.ExtractToFolder(ws.PathOf("out")));
+            extractor.OpenArchive();
+            Assert.True(extractor.ExtractToFolder(ws.PathOf("out")));
+            extractor.CloseArchive();
+            Assert.Equal("[Options]\nA=9\n", ws.Read("out/ALNEREL/UserRoot/Settings/enu/default.jcf"));
         }
 
         [Fact]
@@ -94,21 +110,41 @@ namespace DotNetImportExport.Tests
                 (string)result.Element("SettingsIgnored")?.Element("Ignored").Attribute("Message"));
         }
 
-        [Fact]
-        public void ALockedUserSettingsFileStopsTheImport()
+        [Theory]
+        [InlineData("AutoBackup", "SettingsFolderInUse")]
+        [InlineData("Backup", "AutobackupFailed")]
+        public void ALockedUserSettingsFileStopsTheImportAndKeepsThePreviousAutoBackup(string backupType, string code)
         {
             using var ws = new Workspace();
             ws.Write("src/user/Settings/enu/default.jcf", "[Options]\nA=9\n");
             ws.Export("21.0", "src/user/Settings/enu/default.jcf");
             var locked = ws.Write("dst/user/Settings/enu/default.jcf", "[Options]\nA=1\n");
+            ws.Write("dst/AutoBackup/auto.zip", "previous");
 
             XElement result;
             using (new FileStream(locked, FileMode.Open, FileAccess.Read, FileShare.None))
-                result = ws.Import("overwrite", backupType: "AutoBackup");
+                result = ws.Import("overwrite", backupType: backupType);
 
-            Assert.Equal("SettingsFolderInUse", (string)result.Attribute("code"));
+            Assert.Equal(code, (string)result.Attribute("code"));
             Assert.Equal("[Options]\nA=1\n", ws.Read("dst/user/Settings/enu/default.jcf"));
-            Assert.False(File.Exists(ws.PathOf("dst/AutoBackup/auto.zip")));
+            Assert.Equal("previous", ws.Read("dst/AutoBackup/auto.zip"));
+        }
+
+        [Fact]
+        public void AnOverwriteThatCannotCopyTheArchiveKeepsTheUserSettings()
+        {
+            using var ws = new Workspace();
+            ws.Write("src/user/Settings/enu/default.jcf", "[Options]\nA=9\n");
+            ws.Write("src/shared/Settings/Init/JFW.ini", "[Init]\nJ=1\n");
+            ws.Export("21.0", "src/user/Settings/enu/default.jcf", "src/shared/Settings/Init/JFW.ini");
+            ws.Write("dst/user/Settings/enu/default.jcf", "[Options]\nA=1\n");
+            ws.Write("dst/shared/Settings/Init", "a file where the archive has a folder");
+
+            var result = ws.Import("overwrite", backupType: "AutoBackup");
+
+            Assert.Equal("FatalMoveReconcilliationFolderToSettingsFailed", (string)result.Attribute("code"));
+            Assert.Equal("[Options]\nA=1\n", ws.Read("dst/user/Settings/enu/default.jcf"));
+            Assert.Equal(new[] { ws.PathOf("dst/user/Settings") }, Directory.GetDirectories(ws.PathOf("dst/user")));
         }
     }
 

@@ -16,7 +16,10 @@ namespace DotNetImportExport.Tests
     <Item extension=""jkm"" label=""Key Map"" location=""$userroot/Settings/$lang""/>
   </OnePerApplication>
   <LanguageAgnosticSettings><Item extension=""ini"" label=""Braille"" location=""$userroot/Settings/Braille""/></LanguageAgnosticSettings>
-  <LanguageAgnosticSingleInstanceFiles><Item name=""JFW.ini"" label=""JFW.ini"" location=""$sharedroot/Settings/Init""/></LanguageAgnosticSingleInstanceFiles>
+  <LanguageAgnosticSingleInstanceFiles>
+    <Item name=""JFW.ini"" label=""JFW.ini"" location=""$sharedroot/Settings/Init""/>
+    <Item name=""Global.ini"" label=""Global"" location=""$userroot/Settings""/>
+  </LanguageAgnosticSingleInstanceFiles>
   <RestOfFiles label=""Other""/>
 </FileClassifier>";
 

@@ -143,7 +143,8 @@ namespace DotNetImportExport.Export
             {
                 Logging.FSLogInformation(Logger.General, "Creating archive file.");
 
-                archiveWriter.CreateArchive();
+                if (!archiveWriter.CreateArchive())
+                    throw new Exception("A selected file no longer exists.");
             }
             catch (IOException e)
             {
@@ -155,6 +156,10 @@ namespace DotNetImportExport.Export
                 Logging.FSLogError(Logger.General, "Archive Request cannot be created." + e.Message);
                 return Utilities.ReturnResult(ExportErrors.ArchiveRequestCreationError, "Archive Request cannot be created." + e.Message, e);
             }
+            finally
+            {
+                File.Delete(_tempMetaDataFileName);
+            }
 
             Logging.FSLogInformation(Logger.General, "Export was successful.");
 
@@ -164,7 +169,7 @@ namespace DotNetImportExport.Export
         static string ReturnArchiveMetadataResult(string metadata, bool success = true, string message = "Metadata available")
         {
             string metaDataResult = "<result success=\"%1\" message=\"%2\">%3</result>";
-            return metaDataResult.Replace("%1", success ? "yes" : "no").Replace("%2", message).Replace("%3", metadata);
+            return metaDataResult.Replace("%1", success ? "yes" : "no").Replace("%2", System.Security.SecurityElement.Escape(message)).Replace("%3", metadata);
         }
 
         public string GetArchiveMetadata(string archivePath)

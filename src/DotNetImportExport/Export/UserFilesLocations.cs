@@ -471,6 +471,10 @@ namespace DotNetImportExport.Export
                     .Select(x => x.Split(new char[] { System.IO.Path.DirectorySeparatorChar }, StringSplitOptions.None).ToList().Last())
                     .ToList();
 
+                // the language agnostic files already classified
+                List<string> classifiedFiles = _fileGroupsByLanguage[_langNeutralLiteral]
+                    .SelectMany(group => group.Files).Select(entry => entry.Path.ToLower()).ToList();
+
                 foreach (string folder in missingLanguageCodeFolders)
                 {
                     if (!classifiedFolders.Exists(x => x.ToLower() == folder.ToLower()))
@@ -518,7 +522,7 @@ namespace DotNetImportExport.Export
                                     }
                                 }
                             }
-                            if (_unclassifiedFilesToIngore.Exists(x => x.ToLower() == file.FullName.ToLower()))
+                            if (_unclassifiedFilesToIngore.Exists(x => x.ToLower() == file.FullName.ToLower()) || classifiedFiles.Contains(file.FullName.ToLower()))
                             {
                                 process = false;
                             }
@@ -765,7 +769,7 @@ namespace DotNetImportExport.Export
                             }
                             else if (itemToIgnore.IgnoreType == ItemToIgnoreType.Folder)
                             {
-                                if (itemToIgnore.Path.ToLower() == file.DirectoryName.ToLower())
+                                if ((file.DirectoryName + System.IO.Path.DirectorySeparatorChar).ToLower().StartsWith(itemToIgnore.Path.ToLower() + System.IO.Path.DirectorySeparatorChar))
                                 {
                                     ignore = true;
                                 }
@@ -799,6 +803,7 @@ namespace DotNetImportExport.Export
             catch (Exception ex)
             {
                 System.Diagnostics.Trace.Write(ex);
+                throw;
             }
             return;
         }

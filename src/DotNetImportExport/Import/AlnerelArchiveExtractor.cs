@@ -34,8 +34,8 @@ namespace DotNetImportExport.Import
 
         string GetZipFileAsString(ZipArchiveEntry entry)
         {
-            Stream stream = entry.Open();
-            StreamReader reader = new StreamReader(stream);
+            using Stream stream = entry.Open();
+            using StreamReader reader = new StreamReader(stream);
             return reader.ReadToEnd();
         }
 
@@ -44,9 +44,9 @@ namespace DotNetImportExport.Import
             if (_archive != null)
             {
                 _archive.ExtractToDirectory(folder);
-                return false;   
+                return true;   
             }
-            return true;
+            return false;
         }
 
         public bool CloseArchive()
@@ -78,7 +78,7 @@ namespace DotNetImportExport.Import
 
             try
             {
-                _zipToOpen = new FileStream(ArchivePath, FileMode.Open);
+                _zipToOpen = new FileStream(ArchivePath, FileMode.Open, FileAccess.Read);
             }
             catch (Exception e)
             {
@@ -109,7 +109,7 @@ namespace DotNetImportExport.Import
                     throw (new AlnerelArchiveExtractorException(AlnerelArchiveExtractorError.ArchiveNotAlnerelArchive, "Not a ALNEREL zip file. Does not contain BackupMetaData.txt"));                    
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is AlnerelArchiveExtractorException))
             {
                 CloseArchive();
                 Logging.FSLogError(Logger.General, "Not a valid zip file." + e.Message);

@@ -66,7 +66,7 @@ namespace DotNetImportExport
         {
             var result = _restoreInfo.Descendants(elementName).Select(element => element.Attribute(attributeName));
 
-            if (result.Any()) return result.First().Value;
+            if (result.Any()) return result.First()?.Value ?? "NoElementAttribute";
             return "NoElementAttribute";
 
         }
@@ -176,6 +176,7 @@ namespace DotNetImportExport
             }
             catch (Exception e)
             {
+                alnerelArchive.CloseArchive();
                 RemoveReconcilliationFolder();
 
                 Logging.FSLogError(Logger.General, "Cannot extract archive in folder " + _reconcilliationFolder + " . " + e.Message);
@@ -291,12 +292,14 @@ namespace DotNetImportExport
             #endregion
 
             #region clean current user settings folder
-
+            // the current settings are kept aside until the copy below succeeds
+            var previousUserSettingsFolder = Path.Combine(_reconcilliationFolder, "PreviousSettings");
             if (_reconcillationOption.Equals("overwrite"))
             {
                 try
                 {
-                    Directory.Delete(originalUserSettingsFolder, true);
+                    if (Directory.Exists(originalUserSettingsFolder))
+                        Directory.Move(originalUserSettingsFolder, previousUserSettingsFolder);
                 }
                 catch (Exception e)
                 {
@@ -312,12 +315,19 @@ namespace DotNetImportExport
             {
                 CopySettings(originalUserSettingsFolder, "UserRoot");
                 CopySettings(originalSharedSettingsFolder, "SharedRoot");
-                CopySettings(_voiceAssistantDirectory, "VoiceAssistantRoot");
+                if (_voiceAssistantDirectory != "NoElementAttribute")
+                    CopySettings(_voiceAssistantDirectory, "VoiceAssistantRoot");
             }
             catch (Exception e)
             {
                 Logging.FSLogError(Logger.General, "Failed to copy contents from the reconciliation folder." + e.Message);
-                return ReturnResult(ImportErrors.SettingsFolderInUse, "Failed to copy contents from the reconciliation folder." + e.Message, e);
+                if (Directory.Exists(previousUserSettingsFolder))
+                {
+                    if (Directory.Exists(originalUserSettingsFolder))
+                        Directory.Delete(originalUserSettingsFolder, true);
+                    Directory.Move(previousUserSettingsFolder, originalUserSettingsFolder);
+                }
+                return ReturnResult(ImportErrors.FatalMoveReconcilliationFolderToSettingsFailed, "Failed to copy contents from the reconciliation folder." + e.Message, e);
             }
             finally
             {
