@@ -37,9 +37,9 @@ namespace DotNetImportExport
         private List<IgnoreIniFile> _ignoreIniFiles = new();
         private IgnoreJSBFiles _ignoreJSBFiles;
 
-        public IgnoreItemInformation(string IngoreInformationFile)
+        public IgnoreItemInformation(string ignoreInformationFile)
         {
-            _ignoreInformationFile = IngoreInformationFile;
+            _ignoreInformationFile = ignoreInformationFile;
             LoadIgnoreInformation();
         }
 

@@ -26,55 +26,55 @@ namespace DotNetImportExport
         {
             try
             {
-                IniData ini1 = Utilities.GetIniFileParser().ReadFile(_fileToReconcile.FullName);
+                IniData userIni = Utilities.GetIniFileParser().ReadFile(_fileToReconcile.FullName);
 
                 IniParser.FileIniDataParser parser = Utilities.GetIniFileParser();
-                IniData ini2 = parser.ReadFile(_archiveFile.FullName);
+                IniData archiveIni = parser.ReadFile(_archiveFile.FullName);
 
 
-                foreach (var section in ini1.Sections)
+                foreach (var section in userIni.Sections)
                 {
-                    if (!ini2.Sections.ContainsSection(section.SectionName))
+                    if (!archiveIni.Sections.ContainsSection(section.SectionName))
                     {
-                        ini2.Sections.Add(section);
+                        archiveIni.Sections.Add(section);
                     }
                     else
                     {
-                        SectionData file2Section = ini2.Sections.GetSectionData(section.SectionName);
+                        SectionData archiveSection = archiveIni.Sections.GetSectionData(section.SectionName);
                         foreach (var keyData in section.Keys)
                         {
-                            if (!file2Section.Keys.ContainsKey(keyData.KeyName))
+                            if (!archiveSection.Keys.ContainsKey(keyData.KeyName))
                             {
-                                file2Section.Keys.AddKey(keyData);
+                                archiveSection.Keys.AddKey(keyData);
                             }
                             else
                             {
                                 if (_reconcilliationType == SettingsReconciler.ReconcilliationType.KeepUserSetting)
                                 {
-                                    file2Section.Keys.SetKeyData(keyData);
+                                    archiveSection.Keys.SetKeyData(keyData);
                                 }
                             }
 
                         }
                         foreach (string comment in section.LeadingComments)
                         {
-                            if (!file2Section.LeadingComments.Contains(comment))
+                            if (!archiveSection.LeadingComments.Contains(comment))
                             {
-                                file2Section.LeadingComments.Add(comment);
+                                archiveSection.LeadingComments.Add(comment);
                             }
                         }
 
                         foreach (string comment in section.TrailingComments)
                         {
-                            if (!file2Section.TrailingComments.Contains(comment))
+                            if (!archiveSection.TrailingComments.Contains(comment))
                             {
-                                file2Section.TrailingComments.Add(comment);
+                                archiveSection.TrailingComments.Add(comment);
                             }
                         }
                     }
                 }
 
-                parser.WriteFile(_archiveFile.FullName, ini2, Utilities.GetFileEncoding(_fileToReconcile.FullName));
+                parser.WriteFile(_archiveFile.FullName, archiveIni, Utilities.GetFileEncoding(_fileToReconcile.FullName));
             }
             catch (Exception ex)
             {

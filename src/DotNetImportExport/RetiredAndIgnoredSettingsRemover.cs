@@ -189,16 +189,16 @@ namespace DotNetImportExport
         {
             try
             {
-                string[] versionParts1 = _installedProductVersion.Split('.');
-                string[] versionParts2 = _archiveProductVersion.Split('.');
+                string[] installedVersionParts = _installedProductVersion.Split('.');
+                string[] archiveVersionParts = _archiveProductVersion.Split('.');
 
-                if(versionParts1[0] == versionParts2[0])
+                if(installedVersionParts[0] == archiveVersionParts[0])
                 {
                     ImportVersionType = ImportFromVersionType.ImportFromSameMajorVersion;
                 }
                 else
                 {
-                    if(int.Parse(versionParts1[0]) > int.Parse(versionParts2[0]))
+                    if(int.Parse(installedVersionParts[0]) > int.Parse(archiveVersionParts[0]))
                     {
                         ImportVersionType = ImportFromVersionType.ImportFromOlderVersion;
                     }

@@ -74,7 +74,7 @@ namespace DotNetImportExport
                     languagesFromMetadata = languages.ToList();
                 }
 
-                string userRootFolder = "";
+                string flexibleWebSharedLocation = "";
 
                 string UserRootPath = Path.Combine(_tempExtractedFolder, _productName, "UserRoot");
                 string SharedRootPath = Path.Combine(_tempExtractedFolder, _productName, "SharedRoot");
@@ -95,7 +95,7 @@ namespace DotNetImportExport
                     _pathsMap.Add("$voiceassistantroot", VoiceAssistantRootPath);
                 }
 
-                var fileClassifier = new UserFilesLocations(_pathsMap, filesClassifierFile, userRootFolder, languagesFromMetadata.ToArray());
+                var fileClassifier = new UserFilesLocations(_pathsMap, filesClassifierFile, flexibleWebSharedLocation, languagesFromMetadata.ToArray());
                 LocationDataInXML = RemovePathAttribute(fileClassifier.LocationDataInXML);
                 Results = Utilities.ReturnResult("Success", "Archive extracted successfully");
 

@@ -79,12 +79,12 @@ namespace DotNetImportExport
 
         public static FileIniDataParser GetIniFileParser()
         {
-            FileIniDataParser iniData = new FileIniDataParser();
-            iniData.Parser.Configuration.SkipInvalidLines = true;
-            iniData.Parser.Configuration.AllowDuplicateKeys = true;
-            iniData.Parser.Configuration.AllowDuplicateSections = true;
-            iniData.Parser.Configuration.AllowKeysWithoutSection = true;
-            return iniData;
+            FileIniDataParser parser = new FileIniDataParser();
+            parser.Parser.Configuration.SkipInvalidLines = true;
+            parser.Parser.Configuration.AllowDuplicateKeys = true;
+            parser.Parser.Configuration.AllowDuplicateSections = true;
+            parser.Parser.Configuration.AllowKeysWithoutSection = true;
+            return parser;
         }
 
         public static Encoding GetFileEncoding(string filename)

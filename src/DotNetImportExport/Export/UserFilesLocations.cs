@@ -140,22 +140,22 @@ namespace DotNetImportExport.Export
             var resultXML = new XElement("SettingsFiles");
 
             // iterate over the FileGroup definitions in dictionary by language
-            foreach (var groupsByLanguage in _fileGroupsByLanguage.Keys)
+            foreach (var language in _fileGroupsByLanguage.Keys)
             {
-                if (groupsByLanguage == _langNeutralLiteral)
+                if (language == _langNeutralLiteral)
                 {
                     continue;
                 }
                 // New the language element
-                var languageXML = new XElement("Language", new XAttribute("code", groupsByLanguage));
+                var languageXML = new XElement("Language", new XAttribute("code", language));
 
-                MakeOnePerApplicationFilesXML(groupsByLanguage, languageXML);
+                MakeOnePerApplicationFilesXML(language, languageXML);
 
-                MakeSharedByApplicationFilesXML(groupsByLanguage, languageXML);
+                MakeSharedByApplicationFilesXML(language, languageXML);
 
-                MakeSingleInstanceFileXML(groupsByLanguage, languageXML);
+                MakeSingleInstanceFileXML(language, languageXML);
 
-                MakeMiscellaneousFilesXML(groupsByLanguage, languageXML);
+                MakeMiscellaneousFilesXML(language, languageXML);
 
                 // Now add the language element to the root if there is something to add
                 if (languageXML.Nodes().Count() > 0)
@@ -465,8 +465,8 @@ namespace DotNetImportExport.Export
 
                 // the folders that already hold classified language agnostic files
                 List<string> classifiedFolders = _fileGroupsByLanguage[_langNeutralLiteral]
-                    .SelectMany(File => File.Files)
-                    .Select(File => System.IO.Path.GetDirectoryName(File.Path))
+                    .SelectMany(group => group.Files)
+                    .Select(entry => System.IO.Path.GetDirectoryName(entry.Path))
                     .ToList()
                     .Select(x => x.Split(new char[] { System.IO.Path.DirectorySeparatorChar }, StringSplitOptions.None).ToList().Last())
                     .ToList();
@@ -722,8 +722,8 @@ namespace DotNetImportExport.Export
         {
             try
             {
-                // Construct a list of customfiles
-                List<string> customerFiles = null;
+                // Construct a list of classified files
+                List<string> classifiedFiles = null;
                 System.IO.DirectoryInfo directory = new System.IO.DirectoryInfo(System.IO.Path.Combine(System.IO.Path.Combine(_pathsDictionary["$userroot"], "Settings"), language));
                 if (!directory.Exists)
                 {
@@ -735,7 +735,7 @@ namespace DotNetImportExport.Export
                 if (_fileGroupsByLanguage[language] != null)
                 {
                     // Create a list of classified file paths.
-                    customerFiles = _fileGroupsByLanguage[language].SelectMany(File => File.Files).Select(File => File.Path).ToList();
+                    classifiedFiles = _fileGroupsByLanguage[language].SelectMany(group => group.Files).Select(entry => entry.Path).ToList();
                 }
                 List<System.IO.FileInfo> misc = new List<System.IO.FileInfo>();
 
@@ -747,9 +747,9 @@ namespace DotNetImportExport.Export
                 foreach (System.IO.FileInfo file in miscellaneousFiles)
                 {
                     var process = true;
-                    if (customerFiles != null)
+                    if (classifiedFiles != null)
                     {
-                        if (customerFiles.Exists(classifiedFile => classifiedFile.ToLower() == file.FullName.ToLower()))
+                        if (classifiedFiles.Exists(classifiedFile => classifiedFile.ToLower() == file.FullName.ToLower()))
                         {
                             process = false;
                         }

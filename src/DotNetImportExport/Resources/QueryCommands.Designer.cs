@@ -1,4 +1,4 @@
-namespace dotNetImportExport.Resources
+namespace DotNetImportExport.Resources
 {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "16.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
@@ -17,7 +17,7 @@ namespace dotNetImportExport.Resources
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("dotNetImportExport.Resources.QueryCommands", typeof(QueryCommands).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("DotNetImportExport.Resources.QueryCommands", typeof(QueryCommands).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
