@@ -70,7 +70,7 @@ namespace DotNetImportExport
             CultureInfo culture = new CultureInfo("en-US");
             using (ZipArchive archive = ZipFile.Open(ArchivePath, ZipArchiveMode.Create))
             {
-                archive.CreateEntryFromFile(MetadataFile, "BackupMetaData.txt");
+                archive.CreateEntryFromFile(MetadataFile, Constants.MetadataFileEntryName);
                 foreach (string path in BackupFilesList)
                 {
                     string pathInZip = null;

@@ -56,7 +56,7 @@ namespace DotNetImportExport
                     Filename = el.Attribute("file").Value,
                     Message = el.Attribute("message").Value,
                     MaxMajorVersionToIgnore = el.Attribute("MaxMajorVersionToIgnore") != null ? el.Attribute("MaxMajorVersionToIgnore").Value : "",
-                    ShouldDisplayMessage = (el.Attribute("display_message").Value.ToLower() == "yes")? true : false,
+                    ShouldDisplayMessage = (el.Attribute("display_message").Value.ToLower() == "yes"),
                 };            
                 _ignoreIniSettings.Add(iniSetting);
             }
@@ -72,7 +72,7 @@ namespace DotNetImportExport
                 _ignoreIniFiles.Add(iniFile);
             }
 
-            XElement ignoreJSBFilesnode = xDoc.Descendants("IgnoreJSBFiles").Select(el => el).FirstOrDefault();
+            XElement ignoreJSBFilesnode = xDoc.Descendants("IgnoreJSBFiles").FirstOrDefault();
             if (ignoreJSBFilesnode != null)
             {
                 _ignoreJSBFiles.Message = ignoreJSBFilesnode.Attribute("message").Value;

@@ -50,7 +50,7 @@ namespace DotNetImportExport
         /// <returns></returns>
         private string GetElement(string elementName)
         {
-            var result = _restoreInfo.Descendants(elementName).Select(element => element);
+            var result = _restoreInfo.Descendants(elementName);
 
             if (result.Any()) return result.First().Value;
             return "NoElement";

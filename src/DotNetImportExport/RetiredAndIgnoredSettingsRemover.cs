@@ -80,7 +80,7 @@ namespace DotNetImportExport
 
             _ignoreItemInformation = new IgnoreItemInformation(_ignoreSettingsListFilePath);
 
-            LeaseyExists = DoesScriptExists("default leasey.jsb");
+            LeaseyExists = DoesScriptExists(Constants.LEASEY_SCRIPT);
         }
 
         public bool Remove()
@@ -220,7 +220,7 @@ namespace DotNetImportExport
         {
             try
             {
-                IEnumerable<XElement> versions = from element in XDocument.Load(Path.Combine(_archiveFolder, "BackupMetaData.txt")).Descendants("ApplicationVersion")
+                IEnumerable<XElement> versions = from element in XDocument.Load(Path.Combine(_archiveFolder, Constants.MetadataFileEntryName)).Descendants("ApplicationVersion")
                                                           select element;
                 if(versions.Any())
                 {

@@ -42,8 +42,7 @@ namespace DotNetImportExport
 
         private string GetMatchingFolderInArchive(string folder)
         {
-            var source = folder;
-            var subfolder = source.Remove(0, _settingsFolderToReconcile.Length + 1);
+            var subfolder = folder.Remove(0, _settingsFolderToReconcile.Length + 1);
             return Path.Combine(_archiveSettingsFolder, subfolder);
         }
 

@@ -59,7 +59,7 @@ namespace DotNetImportExport
                     return;
                 }
 
-                _metadataDocument = XDocument.Load(Path.Combine(_tempExtractedFolder,"BackupMetaData.txt"));
+                _metadataDocument = XDocument.Load(Path.Combine(_tempExtractedFolder, Constants.MetadataFileEntryName));
 
                 if (!GetProductFromMetaData())
                 {
@@ -129,7 +129,7 @@ namespace DotNetImportExport
 
             try
             {
-                var supportedLanguages = _metadataDocument.Descendants("SupportedLanguages").Select(e => e);
+                var supportedLanguages = _metadataDocument.Descendants("SupportedLanguages");
                 if (supportedLanguages.Any())
                 {
                     languages = supportedLanguages.First().Value.Split(',').ToList();
@@ -150,7 +150,7 @@ namespace DotNetImportExport
         {
             try
             {
-                var products = _metadataDocument.Descendants("Application").Select(e => e);
+                var products = _metadataDocument.Descendants("Application");
                 if (!products.Any())
                 {
                     return false;

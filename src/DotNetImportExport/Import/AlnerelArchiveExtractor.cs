@@ -102,7 +102,7 @@ namespace DotNetImportExport.Import
 
             try
             {
-                entry = _archive.GetEntry("BackupMetaData.txt");
+                entry = _archive.GetEntry(Constants.MetadataFileEntryName);
                 if (entry == null)
                 {
                     CloseArchive();
